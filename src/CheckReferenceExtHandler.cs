@@ -319,9 +319,12 @@ namespace ExtensionHandlerAutocad
 
                 var listForCurrentFulIFileName = new List<ReferenceMatch>();
 
-                // Keyed by file name only, so two missing references with the same name in
-                // different folders overwrite each other's list.
-                result[fileNames[i]] = listForCurrentFulIFileName;
+                // Keyed by file name only, so a missing reference whose name was already seen adds
+                // to that name's list.
+                if (!result.TryAdd(fileNames[i], listForCurrentFulIFileName))
+                {
+                    listForCurrentFulIFileName = result[fileNames[i]];
+                }
 
                 foreach(var masterId in arrayMasterIdsPerFile[i])
                 {

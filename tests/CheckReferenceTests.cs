@@ -104,7 +104,8 @@ public class CheckReferenceTests : IDisposable
     [Fact]
     public void MatchReferences()
     {
-        var handler = Start(Dxf(("2A", 4, "../../Xrefs/grid.dxf"), ("2B", 4, "../../Xrefs/late.dxf")));
+        // a second grid.dxf in another folder must not empty the first one's list
+        var handler = Start(Dxf(("2A", 4, "../../Xrefs/grid.dxf"), ("2B", 4, "../../Xrefs/late.dxf"), ("2C", 4, "../../Other/grid.dxf")));
         Store("$/Xrefs", 1, "grid.dxf", 1, new DateTime(2026, 1, 1));
         Store("$/Xrefs", 1, "grid.dxf", 2, new DateTime(2026, 3, 1));
         Store("$/Xrefs", 1, "grid.dxf", 3, new DateTime(2026, 7, 1));

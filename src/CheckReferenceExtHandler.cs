@@ -317,24 +317,24 @@ namespace ExtensionHandlerAutocad
             {
                 var refInfo = missingReferences[i] as DWGDBXEngineWrapper.DependentFile;
 
-                var listForCurrentFulIFileName = new List<ReferenceMatch>();
+                var listForCurrentFileName = new List<ReferenceMatch>();
 
                 // Keyed by file name only, so a missing reference whose name was already seen adds
                 // to that name's list.
-                if (!result.TryAdd(fileNames[i], listForCurrentFulIFileName))
+                if (!result.TryAdd(fileNames[i], listForCurrentFileName))
                 {
-                    listForCurrentFulIFileName = result[fileNames[i]];
+                    listForCurrentFileName = result[fileNames[i]];
                 }
 
                 foreach(var masterId in arrayMasterIdsPerFile[i])
                 {
                     if (masterId == masterIdInExpectedPath[i])
                     {
-                        MatchByCreateDate(mapMasterIdToPath, mapMasterIdToFileArray, listForCurrentFulIFileName, masterId, refInfo.GetRefId(), true, fileNames[i]);
+                        MatchByCreateDate(mapMasterIdToPath, mapMasterIdToFileArray, listForCurrentFileName, masterId, refInfo.GetRefId(), true, fileNames[i]);
                     }
                     else
                     {
-                        MatchByCreateDate(mapMasterIdToPath, mapMasterIdToFileArray, listForCurrentFulIFileName, masterId, refInfo.GetRefId(), false, fileNames[i]);
+                        MatchByCreateDate(mapMasterIdToPath, mapMasterIdToFileArray, listForCurrentFileName, masterId, refInfo.GetRefId(), false, fileNames[i]);
                     }
                 }
             }
@@ -363,7 +363,7 @@ namespace ExtensionHandlerAutocad
             // this floor and before the drawing can replace it.
             var dateVerHasHistoricalName = new DateTime(1900, 1, 1);
 
-            ReferenceMatch candidateCandiences = null;
+            ReferenceMatch candidateMatch = null;
 
             string timestampStringFormat = "yyyy-MM-dd HH:mm:ss";
 
@@ -388,21 +388,21 @@ namespace ExtensionHandlerAutocad
                     var path = new Autodesk.Connectivity.WebServices.FilePath();
                     path.Path = mapMasterIdToPath[masterId];
                     path.File = fileVersion;
-                    candidateCandiences = new ReferenceMatch();
-                    candidateCandiences.FilePath = path;
-                    candidateCandiences.ParentFileName = m_fileVersion.Name;
+                    candidateMatch = new ReferenceMatch();
+                    candidateMatch.FilePath = path;
+                    candidateMatch.ParentFileName = m_fileVersion.Name;
                     dateVerHasHistoricalName = fileVersion.CkInDate;
                 }
             }
 
-            if (candidateCandiences != null)
+            if (candidateMatch != null)
             {
                 // Only the candidate whose vault folder equals the folder the reference expects is
                 // marked as the default.
-                candidateCandiences.Default = matchInExptectedPath;
-                candidateCandiences.Source = SOURCE;
-                candidateCandiences.RedirectionId = refId.ToString();
-                matches.Add(candidateCandiences);
+                candidateMatch.Default = matchInExptectedPath;
+                candidateMatch.Source = SOURCE;
+                candidateMatch.RedirectionId = refId.ToString();
+                matches.Add(candidateMatch);
             }
         }
 

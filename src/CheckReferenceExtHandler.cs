@@ -93,7 +93,7 @@ namespace ExtensionHandlerAutocad
 
             var mapPathInLocalDiskToResolvedFlag = new Dictionary<string, bool>(xrefCount);
 
-            var mapRefIdHexToPathInLocalDisk = new Dictionary<string, string>(xrefCount);
+            var mapRefIdToPathInLocalDisk = new Dictionary<string, string>(xrefCount);
 
             var mapPathInLocalDiskToDependentFile = new Dictionary<string, DWGDBXEngineWrapper.DependentFile>(xrefCount);
 
@@ -103,7 +103,7 @@ namespace ExtensionHandlerAutocad
 
                 // The ref id is stored as its decimal ToString text, so it only matches vault
                 // RefId values written in that same form.
-                mapRefIdHexToPathInLocalDisk[oneDepFile.GetRefId().ToString()] = pathInLocalDisk;
+                mapRefIdToPathInLocalDisk[oneDepFile.GetRefId().ToString()] = pathInLocalDisk;
 
                 mapPathInLocalDiskToResolvedFlag[pathInLocalDisk] = false;
 
@@ -134,7 +134,7 @@ namespace ExtensionHandlerAutocad
                     {
                         // Try to match redirection
                         string sourcePathInLocalDisk = null;
-                        mapRefIdHexToPathInLocalDisk.TryGetValue(refId, out sourcePathInLocalDisk);
+                        mapRefIdToPathInLocalDisk.TryGetValue(refId, out sourcePathInLocalDisk);
                         if (sourcePathInLocalDisk != null)
                         {
                             // resolved!

@@ -24,7 +24,7 @@ namespace ExtensionHandlerAutocad
 
         public object GetDefaultCommandHandler(string command)
         {
-            return ((IExtHandler)new DefaultExtHandler()).GetDefaultCommandHandler(command);
+            return new DefaultExtHandler().GetDefaultCommandHandler(command);
         }
     }
 }
